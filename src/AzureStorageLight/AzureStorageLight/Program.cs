@@ -107,7 +107,7 @@ namespace AzureStorageLight
                         {
                             var server = new WebDavServer(new AppWebDavStore());
                             server.Start(BaseUrl);
-                            System.Diagnostics.Process.Start(mappingName);
+                            if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(mappingName);
                         }
                         finally
                         {
@@ -136,7 +136,7 @@ namespace AzureStorageLight
                         {
                             var server = new WebDavServer(new BackupWebDavStore());
                             server.Start(BaseUrl);
-                            System.Diagnostics.Process.Start(mappingName);
+                            if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(mappingName);
                         }
                         break;
 
