@@ -393,7 +393,7 @@ namespace AzureStorageLight
             if (dire == null)
                 throw CreateNotFoundException(targetDirectory);
 
-            targetItem = new StorageItem(dire.Id, sourceItem.Id);
+            targetItem = new StorageItem(dire.Id, Guid.NewGuid().ToString("N"));
             targetItem.Name = taregtFileName;
             targetItem.Size = sourceItem.Size;
             targetItem.Created = sourceItem.Created;
