@@ -1,0 +1,43 @@
+#!/usr/bin/env bash
+# Azurite, the Azure Storage emulator, on 127.0.0.1 (blob 10000, queue 10001, table 10002) for local runs and tests.
+#   ./azurite.sh start | stop | run COMMAND...   (run: starts it, runs the command, stops it again)
+# It is installed from npm into .azurite/ (ignored by git) and keeps its data in .azurite/data.
+set -e
+cd "$(dirname "$0")"
+dir=.azurite
+
+install() {
+    [ -x $dir/node_modules/.bin/azurite ] && return
+    npm install --prefix $dir --no-audit --no-fund --loglevel=error azurite@3.37.0 >&2
+}
+
+start() {
+    install
+    mkdir -p $dir/data
+    $dir/node_modules/.bin/azurite --silent --location $dir/data \
+        --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 > $dir/azurite.log 2>&1 &
+    echo $! > $dir/pid
+    for port in 10000 10001 10002; do
+        for i in $(seq 60); do
+            (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break
+            sleep 1
+        done
+    done
+}
+
+stop() {
+    [ -f $dir/pid ] && kill "$(cat $dir/pid)" 2>/dev/null || true
+    rm -f $dir/pid
+}
+
+case "$1" in
+    start) start ;;
+    stop) stop ;;
+    run)
+        shift
+        start
+        trap stop EXIT
+        "$@"
+        ;;
+    *) echo "usage: $0 start | stop | run COMMAND..." >&2; exit 2 ;;
+esac
