@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using WebDAVSharp.Server;
 using WebDAVSharp.Server.Stores;
 using Xunit;
@@ -45,6 +46,15 @@ namespace AzureStorageLight.Tests
             var url = "http://localhost:" + port + "/";
             new WebDavServer(store).Start(url);
             return new HttpClient { BaseAddress = new Uri(url) };
+        }
+
+        public static async Task Upload(string path, string text)
+        {
+            await Service.EnsureItem(StorageItemUtil.GetParent(path));
+            var temp = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(temp, text);
+            await Service.UploadAsync(path, temp);
+            System.IO.File.Delete(temp);
         }
 
         public static HttpResponseMessage Send(this HttpClient client, string method, string path, string content = null, string destination = null)
