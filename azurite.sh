@@ -9,6 +9,10 @@ dir=.azurite
 install() {
     [ -x $dir/node_modules/.bin/azurite ] && return
     npm install --prefix $dir --no-audit --no-fund --loglevel=error azurite@3.37.0 >&2
+    # Azurite requires a start time in a table access policy, which Azure does not;
+    # StorageItemManager.CreateSAS sets only an expiry, so that field is made optional here.
+    sed -i '/^exports.AccessPolicy = {/,/serializedName: "Start"/ s/required: true/required: false/' \
+        $dir/node_modules/azurite/dist/src/table/generated/artifacts/mappers.js
 }
 
 start() {

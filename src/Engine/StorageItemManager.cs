@@ -4,6 +4,7 @@ using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Table;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -36,17 +37,17 @@ namespace AzureStorageLight
             string backupContainerName = null, string backupSas = null)
         {
             var tableCredentials = new StorageCredentials(tableSas);
-            var tableUri = new Uri(string.Format("https://{0}.table.core.windows.net/{1}", accountname, tableName));
+            var tableUri = new Uri(string.Format(ConfigurationManager.AppSettings["TableEndpoint"] ?? "https://{0}.table.core.windows.net/{1}", accountname, tableName));
             this.itemsTable = new CloudTable(tableUri, tableCredentials);
 
             var containerCredentials = new StorageCredentials(fileSas);
-            var containerUri = new Uri(string.Format("https://{0}.blob.core.windows.net/{1}", accountname, fileContainerName));
+            var containerUri = new Uri(string.Format(ConfigurationManager.AppSettings["BlobEndpoint"] ?? "https://{0}.blob.core.windows.net/{1}", accountname, fileContainerName));
             this.fileContainer = new CloudBlobContainer(containerUri, containerCredentials);
 
             if (backupContainerName != null)
             {
                 var backupCredentials = new StorageCredentials(backupSas);
-                var backupUri = new Uri(string.Format("https://{0}.blob.core.windows.net/{1}", accountname, backupContainerName));
+                var backupUri = new Uri(string.Format(ConfigurationManager.AppSettings["BlobEndpoint"] ?? "https://{0}.blob.core.windows.net/{1}", accountname, backupContainerName));
                 this.backupContainer = new CloudBlobContainer(backupUri, backupCredentials);
             }
         }
