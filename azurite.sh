@@ -18,7 +18,7 @@ install() {
 start() {
     install
     mkdir -p $dir/data
-    $dir/node_modules/.bin/azurite --silent --location $dir/data \
+    setsid $dir/node_modules/.bin/azurite --silent --location $dir/data \
         --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 > $dir/azurite.log 2>&1 &
     echo $! > $dir/pid
     for port in 10000 10001 10002; do
@@ -30,8 +30,14 @@ start() {
 }
 
 stop() {
-    [ -f $dir/pid ] && kill "$(cat $dir/pid)" 2>/dev/null || true
+    [ -f $dir/pid ] || return 0
+    local pid=$(cat $dir/pid)
     rm -f $dir/pid
+    kill $pid 2>/dev/null || return 0
+    for i in $(seq 20); do
+        kill -0 $pid 2>/dev/null || return 0
+        sleep 0.5
+    done
 }
 
 case "$1" in
