@@ -18,7 +18,17 @@ install() {
 start() {
     install
     mkdir -p $dir/data
-    setsid $dir/node_modules/.bin/azurite --silent --location $dir/data \
+    # Azure answers 204 with "Content-Length: 0"; Azurite sends no length, and Mono's HttpWebRequest then
+    # fails now and then with "Operation aborted" although the request was carried out (a retry then conflicts).
+    cat > $dir/content-length.js <<'JS'
+const http = require('http');
+const writeHead = http.ServerResponse.prototype.writeHead;
+http.ServerResponse.prototype.writeHead = function (statusCode, ...rest) {
+    if (statusCode === 204) this.setHeader('content-length', '0');
+    return writeHead.call(this, statusCode, ...rest);
+};
+JS
+    NODE_OPTIONS="--require ./$dir/content-length.js" setsid $dir/node_modules/.bin/azurite --silent --disableTelemetry --location $dir/data \
         --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 > $dir/azurite.log 2>&1 &
     echo $! > $dir/pid
     for port in 10000 10001 10002; do
