@@ -44,7 +44,7 @@ namespace AzureStorageLight
             var containerUri = new Uri(string.Format(ConfigurationManager.AppSettings["BlobEndpoint"] ?? "https://{0}.blob.core.windows.net/{1}", accountname, fileContainerName));
             this.fileContainer = new CloudBlobContainer(containerUri, containerCredentials);
 
-            if (backupContainerName != null)
+            if (!string.IsNullOrEmpty(backupContainerName))
             {
                 var backupCredentials = new StorageCredentials(backupSas);
                 var backupUri = new Uri(string.Format(ConfigurationManager.AppSettings["BlobEndpoint"] ?? "https://{0}.blob.core.windows.net/{1}", accountname, backupContainerName));
@@ -109,7 +109,7 @@ namespace AzureStorageLight
 
             var blobcient = cloudAccount.CreateCloudBlobClient();
             var container = blobcient.GetContainerReference(containerName);
-            var backupcontainer = blobcient.GetContainerReference(backupContainerName);
+            var backupcontainer = backupContainerName != null ? blobcient.GetContainerReference(backupContainerName) : null;
 
             table.CreateIfNotExists();
             container.CreateIfNotExists();
@@ -122,8 +122,11 @@ namespace AzureStorageLight
                 SharedAccessExpiryTime = expired,
                 Permissions = SharedAccessTablePermissions.Add | SharedAccessTablePermissions.Delete | SharedAccessTablePermissions.Query | SharedAccessTablePermissions.Update,
             };
-            var permission = new TablePermissions();
-            permission.SharedAccessPolicies.Add(policyName, accessPolicy);
+            // keep the policies of earlier tickets; a table holds 5 at most, so those that expire first make room
+            var permission = table.GetPermissions();
+            foreach (var oldPolicy in permission.SharedAccessPolicies.OrderByDescending(x => x.Value.SharedAccessExpiryTime).Skip(4).ToList())
+                permission.SharedAccessPolicies.Remove(oldPolicy.Key);
+            permission.SharedAccessPolicies[policyName] = accessPolicy;
             table.SetPermissions(permission);
             var tableSas = table.GetSharedAccessSignature(new SharedAccessTablePolicy(), policyName);
 
@@ -141,7 +144,7 @@ namespace AzureStorageLight
                 Permissions = SharedAccessBlobPermissions.Delete
                                     | SharedAccessBlobPermissions.List | SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write,
             };
-            var backup_sas = backupcontainer.GetSharedAccessSignature(containerTokenParameter2);
+            var backup_sas = backupcontainer != null ? backupcontainer.GetSharedAccessSignature(containerTokenParameter2) : null;
 
             return new string[] { tableSas, container_sas, backup_sas };
         }

@@ -9,10 +9,10 @@ namespace AzureStorageLight.Tests
     // The test project's App.config points the ticket's addresses at Azurite.
     public class TicketTests
     {
-        static string CreateTicket(string password)
+        static string CreateTicket(string password, bool withBackup = true)
         {
             var config = StorageConfig.Instance;
-            return StorageItemManager.CreateTicket(config.ConnectionString, config.ItemTableName, config.FileBlobContainer, config.BackupBlobContainer,
+            return StorageItemManager.CreateTicket(config.ConnectionString, config.ItemTableName, config.FileBlobContainer, withBackup ? config.BackupBlobContainer : null,
                 DateTime.UtcNow.AddHours(1), password);
         }
 
@@ -43,6 +43,18 @@ namespace AzureStorageLight.Tests
             var files = Open(CreateTicket(null)).GetFiles("/tk0/", true);
 
             Assert.Equal(new[] { "a.txt" }, files.Select(x => x.Name));
+        }
+
+        [Fact]
+        public async Task EarlierTicketKeepsAccessAndBackupContainerIsOptional()
+        {
+            await TestStorage.Upload("/tk1/a.txt", "a");
+            var first = CreateTicket(null);
+            System.Threading.Thread.Sleep(1100); // a ticket's policy is named after the second it was made in
+            var withoutBackup = CreateTicket(null, false);
+
+            Assert.Contains(Open(first).GetFiles("/tk1/", true), x => x.Name == "a.txt");
+            Assert.Contains(Open(withoutBackup).GetFiles("/tk1/", true), x => x.Name == "a.txt");
         }
 
         [Fact]
