@@ -349,6 +349,8 @@ namespace AzureStorageLight
             var dire = GetItem(targetDirectory);
             if (dire == null)
                 throw CreateNotFoundException(targetDirectory);
+            if (targetItem != null && targetItem.Id != sourceItem.Id)
+                await DeleteAsync(targetPath);
 
             var sourceDirectory = StorageItemUtil.GetParent(sourcePath);
             if (targetDirectory == sourceDirectory)
@@ -396,6 +398,8 @@ namespace AzureStorageLight
             var dire = GetItem(targetDirectory);
             if (dire == null)
                 throw CreateNotFoundException(targetDirectory);
+            if (targetItem != null && targetItem.Id != sourceItem.Id)
+                await DeleteAsync(targetPath);
 
             targetItem = new StorageItem(dire.Id, Guid.NewGuid().ToString("N"));
             targetItem.Name = taregtFileName;

@@ -1,3 +1,5 @@
+using Microsoft.WindowsAzure.Storage;
+using System.Linq;
 using System.Net;
 using Xunit;
 
@@ -45,6 +47,27 @@ namespace AzureStorageLight.Tests
             Assert.Equal("copied", Client.Send("GET", "/cp/a2.txt").Text());
             Client.Send("DELETE", "/cp/a2.txt");
             Assert.Equal("copied", Client.Send("GET", "/cp/a.txt").Text());
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CopyAndMoveOntoExistingFileReplaceIt()
+        {
+            var service = TestStorage.Service;
+            await TestStorage.Upload("/ow/b.txt", "b");
+            await TestStorage.Upload("/ow/sub/a.txt", "a");
+            await TestStorage.Upload("/ow/c.txt", "c");
+            var replaced = service.GetItem("/ow/b.txt").Id;
+
+            await service.CopyAsync("/ow/sub/a.txt", "/ow/b.txt");
+            await service.MoveAsync("/ow/c.txt", "/ow/sub/a.txt");
+            await service.MoveAsync("/ow/b.txt", "/ow/c.txt");
+
+            Assert.Equal(new[] { "c.txt", "sub" }, service.GetFiles("/ow/", true).Select(x => x.Name).OrderBy(x => x));
+            Assert.Equal(new[] { "a.txt" }, service.GetFiles("/ow/sub/", true).Select(x => x.Name));
+            Assert.Equal("a", Client.Send("GET", "/ow/c.txt").Text());
+            Assert.Equal("c", Client.Send("GET", "/ow/sub/a.txt").Text());
+            var blobs = CloudStorageAccount.Parse(TestStorage.ConnectionString).CreateCloudBlobClient().GetContainerReference(StorageConfig.Instance.FileBlobContainer);
+            Assert.False(blobs.GetBlockBlobReference(replaced).Exists());
         }
 
         [Fact]
