@@ -1,6 +1,7 @@
 using Microsoft.WindowsAzure.Storage;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AzureStorageLight.Tests
@@ -50,7 +51,7 @@ namespace AzureStorageLight.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task CopyAndMoveOntoExistingFileReplaceIt()
+        public async Task CopyAndMoveOntoExistingFileReplaceIt()
         {
             var service = TestStorage.Service;
             await TestStorage.Upload("/ow/b.txt", "b");
