@@ -9,7 +9,7 @@ namespace AzureStorageLight
     public class AppWebDavStoreItem : WebDavStoreItemBase
     {
         private StorageItemManager _service;
-        private StorageItem _blobItem;
+        private StorageItem _item;
         protected StorageItemManager Service
         {
             get
@@ -26,19 +26,19 @@ namespace AzureStorageLight
         {
             get
             {
-                if (_blobItem == null) EnsuteItem().Wait();
-                return _blobItem;
+                if (_item == null) EnsureItem().Wait();
+                return _item;
             }
         }
 
-        public async Task EnsuteItem()
+        public async Task EnsureItem()
         {
-            if (_blobItem == null)
+            if (_item == null)
             {
                 string parent = StorageItemUtil.GetParent(ItemPath);
                 var datalist = Service.GetFiles(parent, false);
                 var data = datalist.OrderBy(x => x.Type).ThenBy(x => x.Name).ToList();
-                _blobItem = data.FirstOrDefault(x => x.Name == StorageItemUtil.GetFileName(ItemPath));
+                _item = data.FirstOrDefault(x => x.Name == StorageItemUtil.GetFileName(ItemPath));
             }
             await Task.Delay(0);
         }

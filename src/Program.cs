@@ -77,7 +77,7 @@ namespace AzureStorageLight
                 }
 
                 var port = StorageConfig.Instance.PortNo.ToString();
-                var BaseUrl = @"http://localhost:" + port + "/";
+                var baseUrl = @"http://localhost:" + port + "/";
                 var mappingName = @"\\localhost@" + port + "\\DavWWWRoot";
 
                 if (param.ContainsKey("/log")) // setup logging
@@ -106,7 +106,7 @@ namespace AzureStorageLight
                         try
                         {
                             var server = new WebDavServer(new AppWebDavStore());
-                            server.Start(BaseUrl);
+                            server.Start(baseUrl);
                             if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(mappingName);
                         }
                         finally
@@ -135,7 +135,7 @@ namespace AzureStorageLight
                     case "restore":
                         {
                             var server = new WebDavServer(new BackupWebDavStore());
-                            server.Start(BaseUrl);
+                            server.Start(baseUrl);
                             if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(mappingName);
                         }
                         break;

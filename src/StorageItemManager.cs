@@ -21,12 +21,12 @@ namespace AzureStorageLight
         public StorageItemManager(string connectionString, string tableName, string containerName, string backupContainerName)
         {
             var cloudAccount = CloudStorageAccount.Parse(connectionString);
-            var tableclient = cloudAccount.CreateCloudTableClient();
-            this.itemsTable = tableclient.GetTableReference(tableName);
+            var tableClient = cloudAccount.CreateCloudTableClient();
+            this.itemsTable = tableClient.GetTableReference(tableName);
 
-            var blobcient = cloudAccount.CreateCloudBlobClient();
-            this.fileContainer = blobcient.GetContainerReference(containerName);
-            if (backupContainerName != null) this.backupContainer = blobcient.GetContainerReference(backupContainerName);
+            var blobClient = cloudAccount.CreateCloudBlobClient();
+            this.fileContainer = blobClient.GetContainerReference(containerName);
+            if (backupContainerName != null) this.backupContainer = blobClient.GetContainerReference(backupContainerName);
 
             itemsTable.CreateIfNotExists();
             fileContainer.CreateIfNotExists();
@@ -104,16 +104,16 @@ namespace AzureStorageLight
         {
             var cloudAccount = CloudStorageAccount.Parse(connectionString);
 
-            var tableclient = cloudAccount.CreateCloudTableClient();
-            var table = tableclient.GetTableReference(tableName);
+            var tableClient = cloudAccount.CreateCloudTableClient();
+            var table = tableClient.GetTableReference(tableName);
 
-            var blobcient = cloudAccount.CreateCloudBlobClient();
-            var container = blobcient.GetContainerReference(containerName);
-            var backupcontainer = backupContainerName != null ? blobcient.GetContainerReference(backupContainerName) : null;
+            var blobClient = cloudAccount.CreateCloudBlobClient();
+            var container = blobClient.GetContainerReference(containerName);
+            var backupContainer = backupContainerName != null ? blobClient.GetContainerReference(backupContainerName) : null;
 
             table.CreateIfNotExists();
             container.CreateIfNotExists();
-            if (backupcontainer != null) backupcontainer.CreateIfNotExists();
+            if (backupContainer != null) backupContainer.CreateIfNotExists();
 
             var policyName = "GCAccessPolicy" + DateTime.UtcNow.ToString();
             // 権限はすべて許可。
@@ -130,26 +130,26 @@ namespace AzureStorageLight
             table.SetPermissions(permission);
             var tableSas = table.GetSharedAccessSignature(new SharedAccessTablePolicy(), policyName);
 
-            var containerTokenParameter1 = new SharedAccessBlobPolicy()
+            var containerPolicy = new SharedAccessBlobPolicy()
             {
                 SharedAccessExpiryTime = expired,
                 Permissions = SharedAccessBlobPermissions.Delete
                                     | SharedAccessBlobPermissions.List | SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write,
             };
-            var container_sas = container.GetSharedAccessSignature(containerTokenParameter1);
+            var containerSas = container.GetSharedAccessSignature(containerPolicy);
 
-            var containerTokenParameter2 = new SharedAccessBlobPolicy()
+            var backupPolicy = new SharedAccessBlobPolicy()
             {
                 SharedAccessExpiryTime = expired,
                 Permissions = SharedAccessBlobPermissions.Delete
                                     | SharedAccessBlobPermissions.List | SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write,
             };
-            var backup_sas = backupcontainer != null ? backupcontainer.GetSharedAccessSignature(containerTokenParameter2) : null;
+            var backupSas = backupContainer != null ? backupContainer.GetSharedAccessSignature(backupPolicy) : null;
 
-            return new string[] { tableSas, container_sas, backup_sas };
+            return new string[] { tableSas, containerSas, backupSas };
         }
 
-        string GetCahcedFilePath(string id)
+        string GetCachedFilePath(string id)
         {
             return Path.Combine(StorageItemManager.ApplicationFolder, id);
         }
@@ -242,7 +242,7 @@ namespace AzureStorageLight
 
             var fileName = StorageItemUtil.GetFileName(path);
             var parent = StorageItemUtil.GetParent(path);
-            StorageItem direItem;
+            StorageItem newItem;
             if (string.IsNullOrEmpty(path) || path == "/")
             {
                 // root
@@ -250,7 +250,7 @@ namespace AzureStorageLight
                 if (item != null)
                     return item;
 
-                direItem = new StorageItem("", rootId);
+                newItem = new StorageItem("", rootId);
             }
             else
             {
@@ -262,24 +262,24 @@ namespace AzureStorageLight
                 if (item != null)
                     return item;
 
-                direItem = new StorageItem(parentItem.Id, Guid.NewGuid().ToString("N"));
+                newItem = new StorageItem(parentItem.Id, Guid.NewGuid().ToString("N"));
             }
 
-            direItem.Name = fileName;
-            direItem.Size = 0;
-            direItem.Created = DateTime.UtcNow; ;
-            direItem.LastModified = DateTime.UtcNow;
-            direItem.Owner = GetCurretUser();
-            direItem.Type = GetDataType(path);
-            direItem.IsHide = isHide;
+            newItem.Name = fileName;
+            newItem.Size = 0;
+            newItem.Created = DateTime.UtcNow; ;
+            newItem.LastModified = DateTime.UtcNow;
+            newItem.Owner = GetCurrentUser();
+            newItem.Type = GetDataType(path);
+            newItem.IsHide = isHide;
 
-            var operation = TableOperation.Insert(direItem);
+            var operation = TableOperation.Insert(newItem);
             await itemsTable.ExecuteAsync(operation);
 
-            cache.AddCachedData(direItem);
+            cache.AddCachedData(newItem);
 
             System.Diagnostics.Debug.WriteLine("### Ensure " + sw.Elapsed);
-            return direItem;
+            return newItem;
         }
 
         public string GetPath(StorageItem item)
@@ -320,7 +320,7 @@ namespace AzureStorageLight
             var fi = new FileInfo(filePath);
             item.Size = fi.Length;
             item.LastModified = fi.LastWriteTimeUtc;
-            item.Owner = GetCurretUser();
+            item.Owner = GetCurrentUser();
             item.HasBackup = false;
 
             var operation = TableOperation.InsertOrReplace(item);
@@ -328,7 +328,7 @@ namespace AzureStorageLight
 
             await UploadAsyncById(item.Id, filePath);
 
-            var cachedPath = GetCahcedFilePath(item.Id);
+            var cachedPath = GetCachedFilePath(item.Id);
             File.Copy(filePath, cachedPath, true);
             File.SetLastWriteTimeUtc(cachedPath, item.LastModified);
 
@@ -345,9 +345,9 @@ namespace AzureStorageLight
             var targetItem = GetItem(targetPath);
 
             var targetDirectory = StorageItemUtil.GetParent(targetPath);
-            var taregtFileName = StorageItemUtil.GetFileName(targetPath);
-            var dire = GetItem(targetDirectory);
-            if (dire == null)
+            var targetFileName = StorageItemUtil.GetFileName(targetPath);
+            var directory = GetItem(targetDirectory);
+            if (directory == null)
                 throw CreateNotFoundException(targetDirectory);
             if (targetItem != null && targetItem.Id != sourceItem.Id)
                 await DeleteAsync(targetPath);
@@ -356,7 +356,7 @@ namespace AzureStorageLight
             if (targetDirectory == sourceDirectory)
             {
                 // In Place Rename
-                sourceItem.Name = taregtFileName;
+                sourceItem.Name = targetFileName;
 
                 var updateOperation = TableOperation.Replace(sourceItem);
                 itemsTable.Execute(updateOperation);
@@ -364,8 +364,8 @@ namespace AzureStorageLight
             else
             {
                 // Move
-                targetItem = new StorageItem(dire.Id, sourceItem.Id);
-                targetItem.Name = taregtFileName;
+                targetItem = new StorageItem(directory.Id, sourceItem.Id);
+                targetItem.Name = targetFileName;
                 targetItem.Size = sourceItem.Size;
                 targetItem.Created = sourceItem.Created;
                 targetItem.LastModified = sourceItem.LastModified;
@@ -394,15 +394,15 @@ namespace AzureStorageLight
             var targetItem = GetItem(targetPath);
 
             var targetDirectory = StorageItemUtil.GetParent(targetPath);
-            var taregtFileName = StorageItemUtil.GetFileName(targetPath);
-            var dire = GetItem(targetDirectory);
-            if (dire == null)
+            var targetFileName = StorageItemUtil.GetFileName(targetPath);
+            var directory = GetItem(targetDirectory);
+            if (directory == null)
                 throw CreateNotFoundException(targetDirectory);
             if (targetItem != null && targetItem.Id != sourceItem.Id)
                 await DeleteAsync(targetPath);
 
-            targetItem = new StorageItem(dire.Id, Guid.NewGuid().ToString("N"));
-            targetItem.Name = taregtFileName;
+            targetItem = new StorageItem(directory.Id, Guid.NewGuid().ToString("N"));
+            targetItem.Name = targetFileName;
             targetItem.Size = sourceItem.Size;
             targetItem.Created = sourceItem.Created;
             targetItem.LastModified = sourceItem.LastModified;
@@ -440,7 +440,7 @@ namespace AzureStorageLight
             var fileName = StorageItemUtil.GetFileName(path);
             if (item.IsFile)
             {
-                var cachedPath = GetCahcedFilePath(item.Id);
+                var cachedPath = GetCachedFilePath(item.Id);
                 if (File.Exists(cachedPath))
                     File.Delete(cachedPath);
                 CloudBlockBlob blob = fileContainer.GetBlockBlobReference(IdToRelativePath(item.Id));
@@ -484,7 +484,7 @@ namespace AzureStorageLight
             if (item == null)
                 throw CreateNotFoundException(path);
 
-            var cachedPath = GetCahcedFilePath(item.Id);
+            var cachedPath = GetCachedFilePath(item.Id);
             if (File.Exists(cachedPath) && item.LastModified == File.GetLastWriteTimeUtc(cachedPath))
             {
                 File.Copy(cachedPath, filePath, true);
@@ -625,7 +625,7 @@ namespace AzureStorageLight
             await blob.DownloadToFileAsync(filePath, System.IO.FileMode.Create);
         }
 
-        string GetCurretUser()
+        string GetCurrentUser()
         {
             return null;
         }
