@@ -1,3 +1,4 @@
+using Microsoft.WindowsAzure.Storage.Blob;
 using System.Collections.Generic;
 using System.Linq;
 using WebDAVSharp.Server.Exceptions;
@@ -14,7 +15,7 @@ namespace AzureStorageLight
         }
 
         private List<BackupWebDavStoreItem> _items;
-        private List<Microsoft.WindowsAzure.Storage.Blob.IListBlobItem> _blobs;
+        private List<IListBlobItem> _blobs;
 
         public IEnumerable<IWebDavStoreItem> Items
         {
@@ -32,12 +33,12 @@ namespace AzureStorageLight
                 _items = new List<BackupWebDavStoreItem>();
 
                 _blobs = Service.ListBackup(ItemPath, true);
-                foreach (var blob in _blobs.OfType<Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob>())
+                foreach (var blob in _blobs.OfType<CloudBlockBlob>())
                 {
                     _items.Add(new BackupWebDavStoreDocument(this, blob));
                 }
 
-                foreach (var dir in _blobs.OfType<Microsoft.WindowsAzure.Storage.Blob.CloudBlobDirectory>())
+                foreach (var dir in _blobs.OfType<CloudBlobDirectory>())
                 {
                     _items.Add(new BackupWebDavStoreCollection(this, dir.Prefix));
                 }
@@ -66,7 +67,7 @@ namespace AzureStorageLight
 
         public IWebDavStoreItem GetItemByName(string name)
         {
-            foreach (var item in Items.Cast<BackupWebDavStoreItem>())
+            foreach (var item in Items)
             {
                 if (StorageItemUtil.GetFileName(item.Name) == name)
                 {

@@ -1,3 +1,4 @@
+using Microsoft.WindowsAzure.Storage.Blob;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +11,7 @@ namespace AzureStorageLight
 {
     public class BackupWebDavStoreDocument : BackupWebDavStoreItem, IWebDavStoreDocument
     {
-        public BackupWebDavStoreDocument(BackupWebDavStoreCollection parentCollection, Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob item)
+        public BackupWebDavStoreDocument(BackupWebDavStoreCollection parentCollection, CloudBlockBlob item)
             : base(parentCollection, item, MakeSnapshotName(item))
         {
         }
@@ -40,18 +41,18 @@ namespace AzureStorageLight
         public Stream OpenReadStream()
         {
             var stream = new MemoryStream();
-            var tempPath = System.IO.Path.GetTempFileName();
+            var tempPath = Path.GetTempFileName();
             try
             {
                 Snapshot.DownloadToFileAsync(tempPath, FileMode.Create).Wait();
-                using (var local = new System.IO.FileStream(tempPath, System.IO.FileMode.Open))
+                using (var local = new FileStream(tempPath, FileMode.Open))
                 {
                     local.CopyTo(stream);
                 }
             }
             finally
             {
-                System.IO.File.Delete(tempPath);
+                File.Delete(tempPath);
             }
             stream.Seek(0, SeekOrigin.Begin);
             return stream;

@@ -1,3 +1,4 @@
+using Microsoft.WindowsAzure.Storage.Blob;
 using System;
 using WebDAVSharp.Server.Exceptions;
 using WebDAVSharp.Server.Stores;
@@ -19,7 +20,7 @@ namespace AzureStorageLight
                 return _service;
             }
         }
-        public Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob Snapshot { get; private set; }
+        public CloudBlockBlob Snapshot { get; private set; }
 
         public override string ItemPath
         {
@@ -34,13 +35,13 @@ namespace AzureStorageLight
             }
         }
 
-        public BackupWebDavStoreItem(BackupWebDavStoreCollection parentCollection, Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob snapshot, string path)
+        public BackupWebDavStoreItem(BackupWebDavStoreCollection parentCollection, CloudBlockBlob snapshot, string path)
             : base(parentCollection, path)
         {
             Snapshot = snapshot;
         }
 
-        internal static string MakeSnapshotName(Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob item)
+        internal static string MakeSnapshotName(CloudBlockBlob item)
         {
             if (item.IsSnapshot)
             {

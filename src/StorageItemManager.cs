@@ -231,8 +231,7 @@ namespace AzureStorageLight
             if (reload)
                 cache.ClearCachedData(item.Id);
 
-            var files = GetItemsByFolderId(item.Id);
-            return files;
+            return GetItemsByFolderId(item.Id);
         }
 
         public async Task<StorageItem> EnsureItem(string path, bool isHide = false)
@@ -267,7 +266,7 @@ namespace AzureStorageLight
 
             newItem.Name = fileName;
             newItem.Size = 0;
-            newItem.Created = DateTime.UtcNow; ;
+            newItem.Created = DateTime.UtcNow;
             newItem.LastModified = DateTime.UtcNow;
             newItem.Owner = GetCurrentUser();
             newItem.Type = GetDataType(path);
@@ -412,18 +411,10 @@ namespace AzureStorageLight
             var addOperation = TableOperation.InsertOrReplace(targetItem);
             itemsTable.Execute(addOperation);
 
-            var temp = Path.GetTempFileName();
-            try
-            {
-                CloudBlockBlob source = fileContainer.GetBlockBlobReference(IdToRelativePath(sourceItem.Id));
-                CloudBlockBlob target = fileContainer.GetBlockBlobReference(IdToRelativePath(targetItem.Id));
+            CloudBlockBlob source = fileContainer.GetBlockBlobReference(IdToRelativePath(sourceItem.Id));
+            CloudBlockBlob target = fileContainer.GetBlockBlobReference(IdToRelativePath(targetItem.Id));
 
-                await target.StartCopyAsync(source);
-            }
-            finally
-            {
-                File.Delete(temp);
-            }
+            await target.StartCopyAsync(source);
 
             cache.AddCachedData(targetItem);
 
@@ -437,7 +428,6 @@ namespace AzureStorageLight
             if (item == null)
                 throw CreateNotFoundException(path);
 
-            var fileName = StorageItemUtil.GetFileName(path);
             if (item.IsFile)
             {
                 var cachedPath = GetCachedFilePath(item.Id);
@@ -622,7 +612,7 @@ namespace AzureStorageLight
         async Task DownloadAsyncById(string id, string filePath)
         {
             CloudBlockBlob blob = fileContainer.GetBlockBlobReference(IdToRelativePath(id));
-            await blob.DownloadToFileAsync(filePath, System.IO.FileMode.Create);
+            await blob.DownloadToFileAsync(filePath, FileMode.Create);
         }
 
         string GetCurrentUser()

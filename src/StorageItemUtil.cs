@@ -59,8 +59,7 @@ namespace AzureStorageLight
             var sb = new StringBuilder();
             foreach (var b in bytes)
             {
-                var hex = b.ToString("x2");
-                sb.Append(hex);
+                sb.Append(b.ToString("x2"));
             }
             return sb.ToString();
         }
