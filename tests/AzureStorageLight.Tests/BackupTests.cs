@@ -9,7 +9,7 @@ using Xunit;
 
 namespace AzureStorageLight.Tests
 {
-    // Jobs 3 and 4: backup to snapshots, purge by period, and the read-only restore view.
+    // Backup to snapshots, purge by period, and the read-only restore view.
     public class BackupTests
     {
         static StorageItemManager Service => TestStorage.Service;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AzureStorageLight.Tests
 {
-    // Jobs 5 and 6: a ticket made from the connection string, and a manager built from it as Program does.
+    // A ticket made from the connection string, and a manager built from it as Program does.
     // The test project's App.config points the ticket's addresses at Azurite.
     public class TicketTests
     {

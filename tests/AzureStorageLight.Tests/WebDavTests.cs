@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AzureStorageLight.Tests
 {
-    // Job 2: the storage served as a WebDAV folder (WebDavServer over AppWebDavStore, as Program starts it).
+    // The storage served as a WebDAV folder (WebDavServer over AppWebDavStore, as Program starts it).
     public class WebDavTests
     {
         static readonly System.Net.Http.HttpClient Client = TestStorage.Serve(new AppWebDavStore());
